@@ -131,8 +131,8 @@ namespace axonCashDrawer
 
         public string Stato_Drawer_Info
         {
-            // Holds "APERTO" or "CHIUSO" after a successful read and is empty after a read error.
-            // It is null before any read, and a timed-out read leaves the previous value.
+            // Holds "APERTO" or "CHIUSO" after a successful read and is empty after a read error,
+            // a timeout included. It is null before any read.
             get { return StatoDrawer; }
         }
 
@@ -489,13 +489,14 @@ namespace axonCashDrawer
                         }
                     }
 
-                    // On a timeout the state is left as it was and the method still returns true,
-                    // so callers cannot tell a timeout from a successful read.
+                    // A timeout is a read error and goes through the error branch below.
                     if (!blErrore)
                     {                    
                         StatoDrawer = cStatoCass;
                         ScriviLog(2, "LeggiStatoDrawer - Acquisito stato Drawer: " + cStatoCass, 0, 0);
                     }
+                    else
+                        n_Errore = true;
                 }
                 catch
                 {

@@ -51,6 +51,25 @@ namespace axonCashDrawer.Tests
         }
 
         [Fact]
+        public void ReadDrawerFailsWhenNothingAnswers()
+        {
+            File.Delete("COM5");
+            // Each open of /dev/ptmx makes a new pseudo-terminal that nobody reads.
+            File.CreateSymbolicLink("COM5", "/dev/ptmx");
+            try
+            {
+                axonCashDrawer drawer = new axonCashDrawer();
+                Assert.False(drawer.ReadDrawer());
+                Assert.Equal("Errore nella lettura dello stato del Drawer!", drawer.ErroreDescription);
+                Assert.Equal(string.Empty, drawer.Stato_Drawer_Info);
+            }
+            finally
+            {
+                File.Delete("COM5");
+            }
+        }
+
+        [Fact]
         public void CheckStatusRaisesStatusChanged()
         {
             using CashDrawerDevice.CashDrawerDevice dispositivo = new CashDrawerDevice.CashDrawerDevice("COM5", 1500);
