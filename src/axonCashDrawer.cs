@@ -117,6 +117,7 @@ namespace axonCashDrawer
         private bool COMattiva;
         private string RispostaRS232;
         private bool WaitRispostaRS232;
+        private object BloccoRS232 = new object();
         
         //Per il CheckStato del drawer su evento
         private BackgroundWorker CheckSt;
@@ -240,139 +241,143 @@ namespace axonCashDrawer
 
         public bool OpenDrawer()
         {
-            bool blRisposta = true;
-            //==================================================================================================================
-            if (this.DrawerNumber != 0 && this.DrawerNumber != 1)
-                this.DrawerNumber = 0;
-
-            // Zero pulse times are replaced with the defaults, so a zero never reaches the command
-            // bytes.
-            if (this.DrawerPulseT1 == 0)
-                this.DrawerPulseT1 = 50;
-
-            if (this.DrawerPulseT2 == 0)
-                this.DrawerPulseT2 = 100;
-            //==================================================================================================================
-
-
-            ErroreDescription = String.Empty;
-            bool blInitRS232 = false;
-            //Controlla lo stato della Porta.
-            if (!COMattiva)
+            // The watch worker reads the same port: one command at a time.
+            lock (BloccoRS232)
             {
-                // The enum name is passed, not its numeric value. InitRS232 turns "bps19200" into
-                // 19200.
-                blInitRS232 = InitRS232(COMPortNum, COMSpeed.ToString().Trim());
-                if (!blInitRS232)
-                {
-                    COMattiva = false;
-                    blRisposta = false;
-                    ErroreDescription = "Inizializzazione porta COM " + COMPortNum.ToString().Trim() + " non riuscita!";
+                bool blRisposta = true;
+                //==================================================================================================================
+                if (this.DrawerNumber != 0 && this.DrawerNumber != 1)
+                    this.DrawerNumber = 0;
 
-                    ScriviLog(2, "OpenDrawer - Inizializzazione porta COM " + COMPortNum.ToString().Trim() + " non riuscita!", 0, 0);
+                // Zero pulse times are replaced with the defaults, so a zero never reaches the command
+                // bytes.
+                if (this.DrawerPulseT1 == 0)
+                    this.DrawerPulseT1 = 50;
+
+                if (this.DrawerPulseT2 == 0)
+                    this.DrawerPulseT2 = 100;
+                //==================================================================================================================
+
+
+                ErroreDescription = String.Empty;
+                bool blInitRS232 = false;
+                //Controlla lo stato della Porta.
+                if (!COMattiva)
+                {
+                    // The enum name is passed, not its numeric value. InitRS232 turns "bps19200" into
+                    // 19200.
+                    blInitRS232 = InitRS232(COMPortNum, COMSpeed.ToString().Trim());
+                    if (!blInitRS232)
+                    {
+                        COMattiva = false;
+                        blRisposta = false;
+                        ErroreDescription = "Inizializzazione porta COM " + COMPortNum.ToString().Trim() + " non riuscita!";
+
+                        ScriviLog(2, "OpenDrawer - Inizializzazione porta COM " + COMPortNum.ToString().Trim() + " non riuscita!", 0, 0);
+                    }
+                    else
+                    {
+                        ScriviLog(2, "OpenDrawer - Inizializzata porta COM " + COMPortNum.ToString().Trim(), 0, 0);
+                    }                
                 }
-                else
-                {
-                    ScriviLog(2, "OpenDrawer - Inizializzata porta COM " + COMPortNum.ToString().Trim(), 0, 0);
-                }                
-            }
-            //Controlla che l'oggetto MSComm sia aperto.
-            try
-            {
-                // If the port object could not be created, the exception from this line lands in
-                // the catch below and the drawer command is skipped.
-                if (!MSCOMM1.IsOpen)
-                {
-                    MSCOMM1.Open();
-                    ScriviLog(2, "OpenDrawer - Apertura porta COM " + COMPortNum.ToString().Trim(), 0, 0);
-                }
-            }
-            catch
-            {
-                COMattiva = false;
-                blRisposta = false;
-                ErroreDescription = "Apertura porta COM " + COMPortNum.ToString().Trim() + " non riuscita!";
-
-                ScriviLog(2, "OpenDrawer - Apertura porta COM " + COMPortNum.ToString().Trim() + " non riuscita!", 0, 0);
-            }
-        
-            //Procede alla gestione del cassetto.
-            if (COMattiva)
-            {
-                bool n_Errore;
-                n_Errore = false;
-
-                //Chiede l'apertura del cassetto. Il timeout su operazioni di scrittura è stato portato a 500 millisecondi 
+                //Controlla che l'oggetto MSComm sia aperto.
                 try
                 {
-                    byte[] bArray;
-                    // ESC/POS drawer kick (ESC 'p' m t1 t2), where m selects the drawer pin and
-                    // t1/t2 are the pulse on/off times. The defaults 50 and 100 are already in the
-                    // array, so only changed values are overwritten.
-                    bArray = new[] { (byte)27, (byte)112, (byte)0, (byte)50, (byte)100 };
-                    if(DrawerNumber == 1)
-                        bArray[2] = (byte)1;
-                    if (DrawerPulseT1 != 50)
-                        bArray[3] = Convert.ToByte(DrawerPulseT1);
-                    if (DrawerPulseT2 != 100)
-                        bArray[4] = Convert.ToByte(DrawerPulseT2);
-
-                    MSCOMM1.Write(bArray, 0, 5);
+                    // If the port object could not be created, the exception from this line lands in
+                    // the catch below and the drawer command is skipped.
+                    if (!MSCOMM1.IsOpen)
+                    {
+                        MSCOMM1.Open();
+                        ScriviLog(2, "OpenDrawer - Apertura porta COM " + COMPortNum.ToString().Trim(), 0, 0);
+                    }
                 }
                 catch
                 {
-                    n_Errore = true;
-                }
-                if (n_Errore)
-                {
-
-                    this.ErroreDescription = "Errore nell'apertura del Drawer!";
-                    ScriviLog(2, "Errore nell'apertura del Drawer!", 0, 1);
                     COMattiva = false;
                     blRisposta = false;
+                    ErroreDescription = "Apertura porta COM " + COMPortNum.ToString().Trim() + " non riuscita!";
 
-                    // The port is closed and disposed after every command, on success and on
-                    // failure, so it is not held between calls.
-                    try
-                    {
-                        if (MSCOMM1.IsOpen)
-                            MSCOMM1.Close();
-                        MSCOMM1.Dispose();
-                    }
-                    catch
-                    {
-
-                    }
-
-
+                    ScriviLog(2, "OpenDrawer - Apertura porta COM " + COMPortNum.ToString().Trim() + " non riuscita!", 0, 0);
                 }
-                else
+        
+                //Procede alla gestione del cassetto.
+                if (COMattiva)
                 {
-                    blRisposta = true;
+                    bool n_Errore;
+                    n_Errore = false;
 
-                    this.ErroreDescription = String.Empty;
-                    ScriviLog(2, "OpenDrawer - Invio Comando Apertura cassetto eseguito con successo!", 0, 0);
-
+                    //Chiede l'apertura del cassetto. Il timeout su operazioni di scrittura è stato portato a 500 millisecondi 
                     try
                     {
-                        if (MSCOMM1.IsOpen)
-                            MSCOMM1.Close();
-                        MSCOMM1.Dispose();
-                        
-                        ScriviLog(2, "OpenDrawer - Chiusura porta COM " + COMPortNum.ToString().Trim(), 0, 0);
-                    }
+                        byte[] bArray;
+                        // ESC/POS drawer kick (ESC 'p' m t1 t2), where m selects the drawer pin and
+                        // t1/t2 are the pulse on/off times. The defaults 50 and 100 are already in the
+                        // array, so only changed values are overwritten.
+                        bArray = new[] { (byte)27, (byte)112, (byte)0, (byte)50, (byte)100 };
+                        if(DrawerNumber == 1)
+                            bArray[2] = (byte)1;
+                        if (DrawerPulseT1 != 50)
+                            bArray[3] = Convert.ToByte(DrawerPulseT1);
+                        if (DrawerPulseT2 != 100)
+                            bArray[4] = Convert.ToByte(DrawerPulseT2);
 
+                        MSCOMM1.Write(bArray, 0, 5);
+                    }
                     catch
                     {
-                        
-                        ScriviLog(2, "OpenDrawer - Chiusura porta COM " + COMPortNum.ToString().Trim() + " non riuscita!", 0, 0);
+                        n_Errore = true;
                     }
+                    if (n_Errore)
+                    {
+
+                        this.ErroreDescription = "Errore nell'apertura del Drawer!";
+                        ScriviLog(2, "Errore nell'apertura del Drawer!", 0, 1);
+                        COMattiva = false;
+                        blRisposta = false;
+
+                        // The port is closed and disposed after every command, on success and on
+                        // failure, so it is not held between calls.
+                        try
+                        {
+                            if (MSCOMM1.IsOpen)
+                                MSCOMM1.Close();
+                            MSCOMM1.Dispose();
+                        }
+                        catch
+                        {
+
+                        }
 
 
+                    }
+                    else
+                    {
+                        blRisposta = true;
+
+                        this.ErroreDescription = String.Empty;
+                        ScriviLog(2, "OpenDrawer - Invio Comando Apertura cassetto eseguito con successo!", 0, 0);
+
+                        try
+                        {
+                            if (MSCOMM1.IsOpen)
+                                MSCOMM1.Close();
+                            MSCOMM1.Dispose();
+                        
+                            ScriviLog(2, "OpenDrawer - Chiusura porta COM " + COMPortNum.ToString().Trim(), 0, 0);
+                        }
+
+                        catch
+                        {
+                        
+                            ScriviLog(2, "OpenDrawer - Chiusura porta COM " + COMPortNum.ToString().Trim() + " non riuscita!", 0, 0);
+                        }
+
+
+                    }
                 }
-            }
 
-            return blRisposta;
+                return blRisposta;
+            }
         }
 
         public bool ReadDrawer()
@@ -381,7 +386,8 @@ namespace axonCashDrawer
             bool n_Risposta;
             n_Risposta = false;
         
-            n_Risposta = LeggiStatoDrawer();
+            lock (BloccoRS232)
+                n_Risposta = LeggiStatoDrawer();
             
             blRisposta = n_Risposta;
         
@@ -759,7 +765,8 @@ namespace axonCashDrawer
                 cOldStatoDrawer = StatoDrawer;
                 n_Risposta = false;
 
-                n_Risposta = LeggiStatoDrawer();
+                lock (BloccoRS232)
+                    n_Risposta = LeggiStatoDrawer();
                 if (n_Risposta)
                 {
                     if (cOldStatoDrawer != StatoDrawer)
@@ -780,6 +787,9 @@ namespace axonCashDrawer
 
         private void CheckSt_RunWorkerCompleted(object sender, RunWorkerCompletedEventArgs e)
         {
+            // A worker stopped before a new StartCheckStatus ends here, and leaves the new one alone.
+            if (sender != CheckSt)
+                return;
             CheckStBusy = false;
             // A stop request ends the restart loop here and marks polling as inactive.
             if (ChiudiCheckSt)

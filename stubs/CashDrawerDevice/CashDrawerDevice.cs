@@ -85,7 +85,7 @@ namespace CashDrawerDevice
                     }
                 }
             }
-            catch (IOException)
+            catch (Exception e) when (e is IOException || e is ObjectDisposedException)
             {
                 // The line is gone: the device was disposed.
             }

@@ -81,6 +81,20 @@ namespace axonCashDrawer.Tests
 
             Assert.True(SpinWait.SpinUntil(() => stati.Count >= 2, 10000));
             Assert.Equal(new[] { "APERTO", "CHIUSO" }, stati.Take(2));
+
+            // Calls from this thread, for three polls of the worker on the same port.
+            DateTime fine = DateTime.Now.AddSeconds(3);
+            while (DateTime.Now < fine)
+            {
+                Assert.True(drawer.ReadDrawer(), drawer.ErroreDescription);
+                Assert.True(drawer.OpenDrawer(), drawer.ErroreDescription);
+            }
+
+            // A restart while the stopped worker is still in its poll: the new one goes on alone.
+            Assert.True(drawer.StopCheckStatus());
+            Assert.True(drawer.StartCheckStatus());
+            int riavvio = stati.Count;
+            Assert.True(SpinWait.SpinUntil(() => stati.Skip(riavvio).Contains("CHIUSO"), 10000));
             Assert.True(drawer.StopCheckStatus());
         }
     }
