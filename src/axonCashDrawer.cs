@@ -356,6 +356,7 @@ namespace axonCashDrawer
 
                         this.ErroreDescription = String.Empty;
                         ScriviLog(2, "OpenDrawer - Invio Comando Apertura cassetto eseguito con successo!", 0, 0);
+                        COMattiva = false;
 
                         try
                         {
@@ -535,6 +536,7 @@ namespace axonCashDrawer
                     blRisposta = true;
 
                     this.ErroreDescription = String.Empty;
+                    COMattiva = false;
                     try
                     {
                         if (MSCOMM1.IsOpen)
