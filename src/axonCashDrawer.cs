@@ -776,13 +776,15 @@ namespace axonCashDrawer
                         DaiEvento = true;
                     }
 
-                    // The 1 second pause happens only when nothing changed. After a change, the
-                    // event is raised and the next poll starts immediately.
+                    // The 1 second pause happens when nothing changed, as after a failed read below.
+                    // After a change, the event is raised and the next poll starts immediately.
                     if (!DaiEvento)
                     {
                         System.Threading.Thread.Sleep(1000); // Aspetto un secondo prima della prossima
                     }
                 }
+                else
+                    System.Threading.Thread.Sleep(1000); // Aspetto un secondo prima della prossima
             }
         
         }

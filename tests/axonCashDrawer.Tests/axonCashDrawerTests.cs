@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Threading;
 using Xunit;
 
 // The library opens its port and writes its log in the working folder, so tests run one at a time.
@@ -59,6 +60,17 @@ namespace axonCashDrawer.Tests
                 righe.Any(r => r.EndsWith("LeggiStatoDrawer - Apertura porta COM 99 non riuscita!")));
             if (debug == axonCashDrawer.RawDebugActiveType.RawDebugCompact)
                 Assert.Equal(2, righe.Length);
+        }
+
+        [Fact]
+        public void CheckStatusWaitsAfterAFailedRead()
+        {
+            axonCashDrawer drawer = NuovoDrawer(axonCashDrawer.RawDebugActiveType.RawDebugCompact);
+            Assert.True(drawer.StartCheckStatus());
+            Thread.Sleep(1500);
+            Assert.True(drawer.StopCheckStatus());
+
+            Assert.InRange(File.ReadAllLines(drawer.RawDebugFile).Count(r => r.Contains("tentativo di apertura")), 1, 2);
         }
 
         [Fact]
