@@ -383,14 +383,10 @@ namespace axonCashDrawer
 
         public bool ReadDrawer()
         {
-            bool blRisposta = true;
-            bool n_Risposta;
-            n_Risposta = false;
+            bool blRisposta;
         
             lock (BloccoRS232)
-                n_Risposta = LeggiStatoDrawer();
-            
-            blRisposta = n_Risposta;
+                blRisposta = LeggiStatoDrawer();
         
             return blRisposta;
         }
