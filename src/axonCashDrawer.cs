@@ -313,9 +313,9 @@ namespace axonCashDrawer
                         // ESC/POS drawer kick (ESC 'p' m t1 t2), where m selects the drawer pin and
                         // t1/t2 are the pulse on/off times. The defaults 50 and 100 are already in the
                         // array, so only changed values are overwritten.
-                        bArray = new[] { (byte)27, (byte)112, (byte)0, (byte)50, (byte)100 };
+                        bArray = new byte[] { 27, 112, 0, 50, 100 };
                         if(DrawerNumber == 1)
-                            bArray[2] = (byte)1;
+                            bArray[2] = 1;
                         if (DrawerPulseT1 != 50)
                             bArray[3] = Convert.ToByte(DrawerPulseT1);
                         if (DrawerPulseT2 != 100)
@@ -456,7 +456,7 @@ namespace axonCashDrawer
                     blErrore = false;
                     // ESC/POS GS 'r' 2 asks for the drawer kick-out connector status. Only the
                     // first byte of the reply is examined.
-                    byte[] bArray = new[] { (byte)29, (byte)114, (byte)2 };
+                    byte[] bArray = new byte[] { 29, 114, 2 };
                     MSCOMM1.Write(bArray, 0, 3);
                     // This loop polls ReadExisting without sleeping, so it keeps a thread busy for
                     // up to 2 seconds while it waits.
@@ -466,7 +466,7 @@ namespace axonCashDrawer
                         if (RXbufferRS232.Length > 0)
                         {
                             // A first byte of 0x00 is read as open, and any other byte as closed.
-                            if (RXbufferRS232.Substring(0, 1) == '\x0'.ToString())
+                            if (RXbufferRS232.Substring(0, 1) == "\0")
                             {
                                 cStatoCass = "APERTO";
                             }
